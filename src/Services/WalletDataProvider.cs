@@ -29,7 +29,7 @@ namespace SyviTra.Services
         public BlockBookApi.Api Api => new BlockBookApi.Api();
         
         public BlockBookApi.Models.XpubDetails XpubDetails;
-        public walletEko.BlockBookApi.Models.XpubTransactions XpubTransactions;
+        public BlockBookApi.Models.XpubTransactions XpubTransactions;
         public UserWallet LocalWallet;
         public List<Utxo> UtxoList;
         public List<BitcoinSecret> UtxoBitcoinSecrets;
@@ -251,7 +251,7 @@ namespace SyviTra.Services
         /// Uses the XpubDetails token names as the set of the wallet's own addresses. Confirmations
         /// are capped at 6 for display.
         /// </summary>
-        private ObservableCollection<TransactionModel> GetTxForModelView(walletEko.BlockBookApi.Models.XpubTransactions xpubTransactions, decimal currentPrice)
+        private ObservableCollection<TransactionModel> GetTxForModelView(BlockBookApi.Models.XpubTransactions xpubTransactions, decimal currentPrice)
         {
             var tokensNames = XpubDetails.Tokens.Select(_ => _.Name).ToList();
             var txList = new ObservableCollection<TransactionModel>();

@@ -1,3 +1,4 @@
+using SyviTra.Services;
 using SyviTra.WebUI.Shared;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;

@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Threading.Tasks;
 using SyviTra.Services;
-using SyviTra.WebUI.Shared.NotificationsTop;
+using static SyviTra.WebUI.Shared.NotificationsTop;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

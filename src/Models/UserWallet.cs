@@ -1,0 +1,8 @@
+namespace SyviTra.Models
+{
+    public class UserWallet
+    {
+        public string XPub { get; set; }
+        public string Mnemonic { get; set; }
+    }
+}

@@ -1,0 +1,11 @@
+using System.Threading.Tasks;
+
+namespace SyviTra.Services
+{
+    public interface IAccountService
+    {
+        Task<bool> LoginAsync();
+
+        Task<bool> LogoutAsync();
+    }
+}
