@@ -30,43 +30,39 @@ namespace CoinGecko.Clients
 
         public CoinsClient CoinsClient { get; }
         public SimpleClient SimpleClient { get; }
+    }
 
-        internal static async Task<T> GetAsync<T>(HttpClient httpClient, string url)
+    public abstract class GeckoApiClient
+    {
+        private readonly HttpClient _httpClient;
+        private readonly string _baseUrl;
+
+        protected GeckoApiClient(HttpClient httpClient, string baseUrl)
         {
-            using var response = await httpClient.GetAsync(url);
+            _httpClient = httpClient;
+            _baseUrl = baseUrl;
+        }
+
+        protected async Task<T> GetAsync<T>(string path)
+        {
+            using var response = await _httpClient.GetAsync($"{_baseUrl}/{path}");
             response.EnsureSuccessStatusCode();
             return JsonSerializer.Deserialize<T>(await response.Content.ReadAsStringAsync());
         }
     }
 
-    public class CoinsClient
+    public class CoinsClient : GeckoApiClient
     {
-        private readonly HttpClient _httpClient;
-        private readonly string _baseUrl;
-
-        internal CoinsClient(HttpClient httpClient, string baseUrl)
-        {
-            _httpClient = httpClient;
-            _baseUrl = baseUrl;
-        }
+        internal CoinsClient(HttpClient httpClient, string baseUrl) : base(httpClient, baseUrl) { }
 
         public Task<MarketChartById> GetMarketChartsByCoinId(string id, string vsCurrency, string days) =>
-            CoinGeckoClient.GetAsync<MarketChartById>(_httpClient,
-                $"{_baseUrl}/coins/{Uri.EscapeDataString(id)}/market_chart?vs_currency={Uri.EscapeDataString(vsCurrency)}&days={Uri.EscapeDataString(days)}");
+            GetAsync<MarketChartById>($"coins/{Uri.EscapeDataString(id)}/market_chart?vs_currency={Uri.EscapeDataString(vsCurrency)}&days={Uri.EscapeDataString(days)}");
     }
 
-    public class SimpleClient
+    public class SimpleClient : GeckoApiClient
     {
-        private readonly HttpClient _httpClient;
-        private readonly string _baseUrl;
+        internal SimpleClient(HttpClient httpClient, string baseUrl) : base(httpClient, baseUrl) { }
 
-        internal SimpleClient(HttpClient httpClient, string baseUrl)
-        {
-            _httpClient = httpClient;
-            _baseUrl = baseUrl;
-        }
-
-        public Task<List<string>> GetSupportedVsCurrencies() =>
-            CoinGeckoClient.GetAsync<List<string>>(_httpClient, $"{_baseUrl}/simple/supported_vs_currencies");
+        public Task<List<string>> GetSupportedVsCurrencies() => GetAsync<List<string>>("simple/supported_vs_currencies");
     }
 }
