@@ -13,13 +13,7 @@ builder.WebHost.UseStaticWebAssets();
 // The phone host's Xamarin.Forms platform: WalletDataProvider's timers run on it.
 Device.PlatformServices = new Stubs.ServerPlatformServices();
 
-builder.Services.AddSingleton<WalletDataProvider>();
-builder.Services.AddScoped<AppState>();
-builder.Services.AddScoped<CustomAuthenticationProvider>();
-builder.Services.AddScoped<AuthenticationStateProvider>(services => services.GetRequiredService<CustomAuthenticationProvider>());
-builder.Services.AddScoped<IAccountService, AccountService>();
-builder.Services.AddAuthorizationCore();
-builder.Services.AddCascadingAuthenticationState();
+builder.Services.AddWallet();
 builder.Services.AddRazorComponents().AddInteractiveServerComponents();
 
 var app = builder.Build();
@@ -29,3 +23,23 @@ app.MapStaticAssets();
 app.MapRazorComponents<SyviTra.App>().AddInteractiveServerRenderMode();
 
 app.Run();
+
+namespace SyviTra
+{
+    public static class WalletRegistration
+    {
+        /// <summary>The wallet services and the sign-in that the screens inject.</summary>
+        public static IServiceCollection AddWallet(this IServiceCollection services)
+        {
+            services.AddSingleton<WalletDataProvider>();
+            services.AddScoped<AppState>();
+            services.AddScoped<CustomAuthenticationProvider>();
+            // The same instance: AccountService casts it back to notify sign-in and sign-out.
+            services.AddScoped<AuthenticationStateProvider>(provider => provider.GetRequiredService<CustomAuthenticationProvider>());
+            services.AddScoped<IAccountService, AccountService>();
+            services.AddAuthorizationCore();
+            services.AddCascadingAuthenticationState();
+            return services;
+        }
+    }
+}

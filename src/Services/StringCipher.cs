@@ -106,9 +106,10 @@ namespace SyviTra.Services
                                 // Plaintext is never longer than the ciphertext under PKCS7, so
                                 // this buffer is big enough.
                                 var plainTextBytes = new byte[cipherTextBytes.Length];
-                                // Only one Read call is made, and decryptedByteCount decides how
-                                // many bytes are turned back into text.
-                                var decryptedByteCount = cryptoStream.Read(plainTextBytes, 0, plainTextBytes.Length);
+                                // A single Read may return only part of the text, so this reads
+                                // to the end; decryptedByteCount decides how many bytes are turned
+                                // back into text.
+                                var decryptedByteCount = cryptoStream.ReadAtLeast(plainTextBytes, plainTextBytes.Length, throwOnEndOfStream: false);
                                 memoryStream.Close();
                                 cryptoStream.Close();
                                 return Encoding.UTF8.GetString(plainTextBytes, 0, decryptedByteCount);
