@@ -31,13 +31,14 @@ namespace SyviTra.Tests
 
         public readonly string Main = NewWords(), Sender = NewWords(), Spender = NewWords();
         public readonly WebApplication Server;
+        private readonly string _folder;
         public readonly WalletDataProvider Provider;
 
         public AppFixture()
         {
-            var folder = Directory.CreateTempSubdirectory("syvitra-tests").FullName;
-            Environment.SetEnvironmentVariable("SECURE_STORAGE_DIR", folder);
-            var data = Path.Combine(folder, "chain.json");
+            _folder = Directory.CreateTempSubdirectory("syvitra-tests").FullName;
+            Environment.SetEnvironmentVariable("SECURE_STORAGE_DIR", _folder);
+            var data = Path.Combine(_folder, "chain.json");
             File.WriteAllText(data, JsonSerializer.Serialize(new
             {
                 funding = new object[]
@@ -126,6 +127,10 @@ namespace SyviTra.Tests
             }));
         }
 
-        public void Dispose() => Server.StopAsync().GetAwaiter().GetResult();
+        public void Dispose()
+        {
+            Server.StopAsync().GetAwaiter().GetResult();
+            Directory.Delete(_folder, true);
+        }
     }
 }

@@ -64,7 +64,8 @@ namespace SyviTra.Tests
         public async Task WalletService_MakesAWalletRestoresAndRefusesANonMnemonic()
         {
             var shared = Environment.GetEnvironmentVariable("SECURE_STORAGE_DIR");
-            Environment.SetEnvironmentVariable("SECURE_STORAGE_DIR", Directory.CreateTempSubdirectory().FullName);
+            var folder = Directory.CreateTempSubdirectory("syvitra-tests").FullName;
+            Environment.SetEnvironmentVariable("SECURE_STORAGE_DIR", folder);
             try
             {
                 var service = new WalletService();
@@ -80,6 +81,7 @@ namespace SyviTra.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("SECURE_STORAGE_DIR", shared);
+                Directory.Delete(folder, true);
             }
         }
 
