@@ -105,8 +105,8 @@ namespace SyviTra.Tests
             using var context = _app.Context();
             var cut = AppFixture.RenderPage<AllTransactions>(context);
 
-            cut.WaitForAssertion(() => Assert.Contains("0.0419 BTC", cut.Markup));
-            Assert.Contains("0.01 BTC", cut.Markup);
+            cut.WaitForAssertion(() => Assert.Contains($"{0.0419m} BTC", cut.Markup));
+            Assert.Contains($"{0.01m} BTC", cut.Markup);
             context.JSInterop.VerifyInvoke("initAllTransactionCharts");
             var items = cut.FindComponents<TxListItem>();
             Assert.Equal(3, items.Count);
@@ -122,7 +122,7 @@ namespace SyviTra.Tests
 
             Click(cut, "SEND");
             Assert.Contains("Amount can't be 0.", cut.Markup);
-            cut.Find("#amount").Input("0.001");
+            cut.Find("#amount").Input(0.001m.ToString());
             Click(cut, "SEND");
             Assert.Contains("Incorrect Address!", cut.Markup);
 
@@ -130,7 +130,7 @@ namespace SyviTra.Tests
             Assert.Equal(0.015m.ToString(), cut.Find("#amount").GetAttribute("value"));
 
             cut.Find("input[name=address]").Change(AppFixture.Outsider);
-            cut.Find("#amount").Input("0.001");
+            cut.Find("#amount").Input(0.001m.ToString());
             Click(cut, "SEND");
             Assert.Contains("Transaction Success!", cut.Markup);
             Assert.Equal("", cut.Find("input[name=address]").GetAttribute("value"));
