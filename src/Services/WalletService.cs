@@ -60,7 +60,7 @@ namespace SyviTra.Services
         /// <summary>The key of each UTXO's address, found by the UTXO's derivation path.</summary>
         public List<BitcoinSecret> GetUnspentSecrets(List<Utxo> utxos)
         {
-            _ = UserWallet;
+            _ = UserWallet; // loads _masterKey on first use
             return utxos.Select(utxo => _masterKey.Derive(KeyPath.Parse(utxo.Path)).PrivateKey.GetBitcoinSecret(Network.Main)).ToList();
         }
 

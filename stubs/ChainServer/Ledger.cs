@@ -91,7 +91,6 @@ namespace ChainServer
                     path = a.Value,
                     transfers = entries.Count(e => e.Tx.Outputs.Concat(e.Spent).Any(o => AddressOf(o) == a.Key)),
                     decimals = 8,
-                    balance = Received(entries, a.Key) - Sent(entries, a.Key),
                     totalReceived = Received(entries, a.Key),
                     totalSent = Sent(entries, a.Key),
                 }).Where(t => t.transfers > 0).ToList();
@@ -113,7 +112,7 @@ namespace ChainServer
                     tokens = tokens.Select(t => new
                     {
                         t.type, t.name, t.path, t.transfers, t.decimals,
-                        balance = t.balance.ToString(),
+                        balance = (t.totalReceived - t.totalSent).ToString(),
                         totalReceived = t.totalReceived.ToString(),
                         totalSent = t.totalSent.ToString(),
                     }),
