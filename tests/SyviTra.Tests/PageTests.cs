@@ -75,7 +75,9 @@ namespace SyviTra.Tests
             Assert.Empty(cut.FindComponents<Home>());
 
             await SecureStorage.SetAsync("attemptsDate", $"{DateTime.UtcNow.AddMinutes(-1)}");
-            Click(cut, "Login");
+            cut = AppFixture.RenderPage<Home>(context, signedIn: false);
+            cut.WaitForAssertion(() => Assert.Contains("Remember you have 6 attempts.", cut.Markup));
+            Try("right");
             cut.WaitForAssertion(() => Assert.Single(cut.FindComponents<Home>()));
             Assert.Equal("/", navigation.History.First().Uri);
             Assert.Equal("6", await SecureStorage.GetAsync("attempts"));
@@ -122,8 +124,6 @@ namespace SyviTra.Tests
 
             Click(cut, "SEND");
             Assert.Contains("Amount can't be 0.", cut.Markup);
-            cut.Find("#amount").Input(0.001m.ToString());
-            Click(cut, "SEND");
             Assert.Contains("Incorrect Address!", cut.Markup);
 
             cut.FindAll("p").Single(p => p.TextContent.StartsWith("All")).Click();
@@ -131,11 +131,18 @@ namespace SyviTra.Tests
 
             cut.Find("input[name=address]").Change(AppFixture.Outsider);
             cut.Find("#amount").Input(0.001m.ToString());
-            Click(cut, "SEND");
+            await cut.FindAll("button").Single(b => b.TextContent.Contains("SEND")).ClickAsync(new MouseEventArgs());
             Assert.Contains("Transaction Success!", cut.Markup);
             Assert.Equal("", cut.Find("input[name=address]").GetAttribute("value"));
+            Assert.Equal("0", cut.Find("#amount").GetAttribute("value"));
+
+            // The second payment, at once, spends what the first left.
+            cut.Find("input[name=address]").Change(AppFixture.Outsider);
+            cut.Find("#amount").Input(0.002m.ToString());
+            Click(cut, "SEND");
             await _app.Provider.UpdateAll();
             Assert.Single(_app.Provider.TxModels, tx => !tx.Incoming && tx.Value == 0.001m);
+            Assert.Single(_app.Provider.TxModels, tx => !tx.Incoming && tx.Value == 0.002m);
         }
 
         [Fact]
@@ -160,6 +167,11 @@ namespace SyviTra.Tests
             Click(cut, "Verify Backup");
             Assert.Contains("Your wallet is backed up!", cut.Markup);
             Assert.Equal("true", await SecureStorage.GetAsync("WalletBackedUp"));
+
+            // Left for Home and opened again, Backup asks for the password again.
+            context.Services.GetRequiredService<BunitNavigationManager>().NavigateTo("/");
+            cut = AppFixture.RenderPage<Backup>(context);
+            cut.WaitForAssertion(() => Assert.NotNull(cut.Find("input[type=password]")));
         }
 
         [Fact]

@@ -478,7 +478,10 @@ namespace SyviTra.WebUI.Pages
                     Address = "";
                     // Goes through the setter, which stores zero.
                     AmountToSend = decimal.Zero;
+                    typedValue = _amountToSend.ToString();
                     await InvokeAsync(StateHasChanged);
+                    // The next payment spends the UTXOs this one left, and the new balance shows.
+                    await _walletDataProvider.UpdateAll();
                 }
             }
         }

@@ -212,6 +212,7 @@ namespace SyviTra.WebUI.Shared
                     // step.
                     SecureStorage.Remove("attemptsDate");
                     await SecureStorage.SetAsync("attempts", "6");
+                    _attempts = 6;
                     _disableLogin = false;
                 }
             }

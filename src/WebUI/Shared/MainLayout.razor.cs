@@ -2,6 +2,7 @@ using SyviTra.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Authorization;
 using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.JSInterop;
 using System;
 using System.Text.Json;
@@ -10,7 +11,7 @@ using Xamarin.Essentials;
 
 namespace SyviTra.WebUI.Shared
 {
-    public class MainLayout : LayoutComponentBase
+    public class MainLayout : LayoutComponentBase, IDisposable
     {
         [Inject] private WalletDataProvider _walletDataProvider { get; set; }
         [Inject] private NavigationManager NavigationManager { get; set; }
@@ -62,6 +63,28 @@ namespace SyviTra.WebUI.Shared
                 notAuthorized.CloseComponent();
             }));
             builder.CloseComponent();
+        }
+
+        protected override void OnInitialized()
+        {
+            NavigationManager.LocationChanged += OnLocationChanged;
+        }
+
+        /// <summary>
+        /// NavigationUrl names the page Login returns to; moving to any other page clears it, so
+        /// Backup asks for the password again on its next visit and later logins land on "/".
+        /// </summary>
+        private void OnLocationChanged(object sender, LocationChangedEventArgs e)
+        {
+            if (!string.Equals(NavigationManager.ToBaseRelativePath(e.Location), AppState.NavigationUrl, StringComparison.OrdinalIgnoreCase))
+            {
+                AppState.NavigationUrl = String.Empty;
+            }
+        }
+
+        public void Dispose()
+        {
+            NavigationManager.LocationChanged -= OnLocationChanged;
         }
 
         protected override async Task OnAfterRenderAsync(bool firstRender)
