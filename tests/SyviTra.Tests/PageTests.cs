@@ -116,7 +116,7 @@ namespace SyviTra.Tests
         }
 
         [Fact]
-        public async Task Send_WarnsOnEmptyInputsFillsAllAndSendsAValidPayment()
+        public async Task Send_WarnsOnEmptyInputsFillsAllAndSendsTwoPaymentsInARow()
         {
             await _app.UseWallet(_app.Sender);
             using var context = _app.Context();
