@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Bunit;
@@ -119,6 +121,8 @@ namespace SyviTra.Tests
         public async Task Send_WarnsOnEmptyInputsFillsAllAndSendsTwoPaymentsInARow()
         {
             await _app.UseWallet(_app.Sender);
+            // The number box sends a dot whatever the culture; a comma culture reads it the same.
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
             using var context = _app.Context();
             var cut = AppFixture.RenderPage<Send>(context);
 
@@ -127,10 +131,11 @@ namespace SyviTra.Tests
             Assert.Contains("Incorrect Address!", cut.Markup);
 
             cut.FindAll("p").Single(p => p.TextContent.StartsWith("All")).Click();
-            Assert.Equal(0.015m.ToString(), cut.Find("#amount").GetAttribute("value"));
+            Assert.Equal("0.015", cut.Find("#amount").GetAttribute("value"));
 
             cut.Find("input[name=address]").Change(AppFixture.Outsider);
-            cut.Find("#amount").Input(0.001m.ToString());
+            cut.Find("#amount").Input("0.001");
+            Assert.Equal("0.001", cut.Find("#amount").GetAttribute("value"));
             await cut.FindAll("button").Single(b => b.TextContent.Contains("SEND")).ClickAsync(new MouseEventArgs());
             Assert.Contains("Transaction Success!", cut.Markup);
             Assert.Equal("", cut.Find("input[name=address]").GetAttribute("value"));
@@ -138,7 +143,7 @@ namespace SyviTra.Tests
 
             // The second payment, at once, spends what the first left.
             cut.Find("input[name=address]").Change(AppFixture.Outsider);
-            cut.Find("#amount").Input(0.002m.ToString());
+            cut.Find("#amount").Input("0.002");
             Click(cut, "SEND");
             await _app.Provider.UpdateAll();
             Assert.Single(_app.Provider.TxModels, tx => !tx.Incoming && tx.Value == 0.001m);

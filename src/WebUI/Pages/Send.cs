@@ -326,10 +326,11 @@ namespace SyviTra.WebUI.Pages
             {
                 typedValue = value;
 
-                if (decimal.TryParse(typedValue, out var decimalValue))
+                // The number box always sends a dot decimal separator, whatever the culture.
+                if (decimal.TryParse(typedValue, NumberStyles.Number, CultureInfo.InvariantCulture, out var decimalValue))
                 {
                     AmountToSend = decimalValue;
-                    this.typedValue = _amountToSend.ToString();
+                    this.typedValue = _amountToSend.ToString(CultureInfo.InvariantCulture);
                 }
                 else
                 {
@@ -478,7 +479,7 @@ namespace SyviTra.WebUI.Pages
                     Address = "";
                     // Goes through the setter, which stores zero.
                     AmountToSend = decimal.Zero;
-                    typedValue = _amountToSend.ToString();
+                    typedValue = _amountToSend.ToString(CultureInfo.InvariantCulture);
                     await InvokeAsync(StateHasChanged);
                     // The next payment spends the UTXOs this one left, and the new balance shows.
                     await _walletDataProvider.UpdateAll();
@@ -495,6 +496,9 @@ namespace SyviTra.WebUI.Pages
             try
             {
                 Address = await AppState.ReadTextFromClipBoardAsync();
+                // The event's own render may come before the read completes, so the pasted address
+                // is rendered here, as ScanQrCode does.
+                await InvokeAsync(StateHasChanged);
             }
             catch
             {
@@ -563,7 +567,7 @@ namespace SyviTra.WebUI.Pages
         {
             var demical = new Money(_walletDataProvider.Balance).ToDecimal(MoneyUnit.BTC);
             AmountToSend = demical;
-            typedValue = _amountToSend.ToString();
+            typedValue = _amountToSend.ToString(CultureInfo.InvariantCulture);
         }
 
         /// <summary>
