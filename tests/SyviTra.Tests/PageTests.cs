@@ -115,6 +115,24 @@ namespace SyviTra.Tests
             var items = cut.FindComponents<TxListItem>();
             Assert.Equal(3, items.Count);
             Assert.Single(items, item => !item.Instance.Incoming && item.Instance.Amount == 0.003m);
+
+            // Left, the page no longer answers the provider's refreshes.
+            await context.DisposeComponentsAsync();
+            var charts = context.JSInterop.Invocations["initAllTransactionCharts"].Count;
+            await _app.Provider.UpdateAll();
+            Assert.Equal(charts, context.JSInterop.Invocations["initAllTransactionCharts"].Count);
+
+            // Before the wallet's data has loaded, or while the server can't be reached, the totals are 0.
+            _app.Provider.XpubDetails = null;
+            try
+            {
+                cut = AppFixture.RenderPage<AllTransactions>(context);
+                cut.WaitForAssertion(() => Assert.Equal(2, cut.FindAll("span").Count(span => span.TextContent.Trim() == "0 BTC")));
+            }
+            finally
+            {
+                await _app.Provider.UpdateAll();
+            }
         }
 
         [Fact]

@@ -11,7 +11,7 @@ using NBitcoin;
 namespace SyviTra.WebUI.Pages
 {
     [Route("/AllTransactions")]
-    public class AllTransactions : ComponentBase
+    public class AllTransactions : ComponentBase, IDisposable
     {
         private decimal _currentPrice;
      
@@ -127,6 +127,15 @@ namespace SyviTra.WebUI.Pages
             return base.OnInitializedAsync();
         }
 
+        /// <summary>
+        /// Removes the subscription made in OnInitializedAsync, so the provider stops calling back
+        /// into a page that has been left.
+        /// </summary>
+        public void Dispose()
+        {
+            _walletDataProvider.RefreshDataEventHandler -= WalletDataProviderOnRefreshDataEventHandler;
+        }
+
         protected override async Task OnAfterRenderAsync(bool firstRender)
         {
             // SetAllData calls StateHasChanged, which triggers another render and another call
@@ -169,9 +178,10 @@ namespace SyviTra.WebUI.Pages
         private async Task SetAllData()
         {
             _currentPrice = (decimal) _walletDataProvider.CurrentPrice;
-            // Values are in satoshis. For example, 150,000,000 satoshis becomes 1.5 BTC.
-            _totalIn = Money.Satoshis(_walletDataProvider.XpubDetails.TotalReceived).ToDecimal(MoneyUnit.BTC);
-            _totalOut = Money.Satoshis(_walletDataProvider.XpubDetails.TotalSent).ToDecimal(MoneyUnit.BTC);
+            // Values are in satoshis. For example, 150,000,000 satoshis becomes 1.5 BTC. Until the
+            // wallet's data has loaded (or while the server can't be reached) both are 0.
+            _totalIn = Money.Satoshis(_walletDataProvider.XpubDetails?.TotalReceived ?? 0).ToDecimal(MoneyUnit.BTC);
+            _totalOut = Money.Satoshis(_walletDataProvider.XpubDetails?.TotalSent ?? 0).ToDecimal(MoneyUnit.BTC);
             // This is received plus sent, not the balance. For example, 1.5 + 0.4 gives 1.9.
             _sum = _totalOut + _totalIn;
 
