@@ -216,6 +216,20 @@ namespace SyviTra.Tests
 
             var words = AppFixture.NewWords();
             Enter(words);
+            // A key store that can't be written fails the restore, and the loader goes away again.
+            var storage = Environment.GetEnvironmentVariable("SECURE_STORAGE_DIR");
+            Environment.SetEnvironmentVariable("SECURE_STORAGE_DIR", Path.Combine(storage, "secure-storage.json"));
+            try
+            {
+                await cut.FindAll("button").Single(b => b.TextContent.Contains("Restore Backup")).ClickAsync(new MouseEventArgs());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SECURE_STORAGE_DIR", storage);
+            }
+            Assert.Empty(cut.FindAll(".loader-overlay"));
+            Assert.Equal(_app.Main, _app.Provider.WalletService.UserWallet.Mnemonic);
+
             var restoring = cut.FindAll("button").Single(b => b.TextContent.Contains("Restore Backup")).ClickAsync(new MouseEventArgs());
             cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".loader-overlay")));
             await restoring;

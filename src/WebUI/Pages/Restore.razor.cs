@@ -170,8 +170,17 @@ namespace SyviTra.WebUI.Pages
 
 
             // The joined, lower-cased string is passed on rather than the Mnemonic object, so the
-            // service receives the same text that was validated.
-            var result = await _walletDataProvider.WalletService.RestoreNewWallet(seed);
+            // service receives the same text that was validated. A service that throws (e.g. the key
+            // store can't be written) takes the failure path, which hides the loader.
+            bool result;
+            try
+            {
+                result = await _walletDataProvider.WalletService.RestoreNewWallet(seed);
+            }
+            catch
+            {
+                result = false;
+            }
             
             if (result)
             {
