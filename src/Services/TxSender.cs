@@ -33,8 +33,8 @@ namespace SyviTra.Services
         }
 
         /// <summary>
-        /// Returns false only when the built transaction fails verification. The not-enough-funds
-        /// path always returns true, whatever the retry does.
+        /// Returns false only when the built transaction fails verification, on the first try or on
+        /// the not-enough-funds retry.
         /// </summary>
         public bool Send()
         {
@@ -92,16 +92,16 @@ namespace SyviTra.Services
                 // Missing is turned into text and parsed back into Money, so the reduction amount
                 // has the same value as the shortfall.
                 var missingFee = Money.Parse(notEnoughMoneyException.Missing.ToString());
-                ReduceFeeAndSend(missingFee);
+                return ReduceFeeAndSend(missingFee);
             }
-            return true;
         }
 
         /// <summary>
         /// Retries after a shortfall, using a fresh builder because the previous one already holds
-        /// keys and coins.
+        /// keys and coins. Like Send, it broadcasts only a transaction that passes verification, and
+        /// returns whether it did.
         /// </summary>
-        void ReduceFeeAndSend(Money missingFee)
+        bool ReduceFeeAndSend(Money missingFee)
         {
             var secrets = new List<ISecret>(_walletDataProvider.UtxoBitcoinSecrets).ToArray();
             var coins = GetUnspentCoins();
@@ -124,8 +124,9 @@ namespace SyviTra.Services
                 .BuildTransaction(true);
 
                 var hex = _transaction.ToHex();
+                if (!_transactionBuilder.Verify(_transaction)) return false;
                 _walletDataProvider.Api.BroadcastTx(hex);
-                return;
+                return true;
             }
 
             // Example: sending 0.01 BTC with 0.0002 missing tries 0.0098 BTC, with fees still
@@ -142,7 +143,9 @@ namespace SyviTra.Services
             .BuildTransaction(true);
 
             var hexTrans = _transaction.ToHex();
+            if (!_transactionBuilder.Verify(_transaction)) return false;
             _walletDataProvider.Api.BroadcastTx(hexTrans);
+            return true;
         }
 
         /// <summary>
