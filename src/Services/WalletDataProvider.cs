@@ -269,9 +269,9 @@ namespace SyviTra.Services
                 foreach (var vin in transaction.Vin)
                 {
                     value += vin.Value;
-                    // The flag keeps only the result for the last input, not whether any input
-                    // belonged to the wallet.
-                    incoming = vin.Addresses.Any(tokensNames.Contains);
+                    // The flag tells whether any input belonged to the wallet, which makes the
+                    // transaction outgoing.
+                    incoming |= vin.Addresses.Any(tokensNames.Contains);
                 }
 
                 // On the outgoing path the value becomes inputs minus fee minus own outputs, which
