@@ -59,7 +59,7 @@ namespace SyviTra.WebUI.Pages
                 if (currentWord == null)
                 {
                     success = false;
-                    AppState.NotificationService.SowNotification("Backup Error", $"Word at position {i+1} is empty.",  NotificationsTop.NotificationType.Warning, 4000);
+                    AppState.NotificationService.ShowNotification("Backup Error", $"Word at position {i+1} is empty.",  NotificationsTop.NotificationType.Warning, 4000);
                     break;
                 }
 
@@ -68,7 +68,7 @@ namespace SyviTra.WebUI.Pages
                 if (currentWord.Equals(correctWord, StringComparison.CurrentCultureIgnoreCase) == false)
                 {
                     success = false;
-                    AppState.NotificationService.SowNotification("Backup Error", $"Check your word at position {i+1} .",  NotificationsTop.NotificationType.Warning, 4000);
+                    AppState.NotificationService.ShowNotification("Backup Error", $"Check your word at position {i+1} .",  NotificationsTop.NotificationType.Warning, 4000);
                     break;
                 }
                 else
@@ -79,7 +79,7 @@ namespace SyviTra.WebUI.Pages
 
             if (success)
             {
-                AppState.NotificationService.SowNotification("Backup Verified", $"Well done! Your wallet is backed up!",  NotificationsTop.NotificationType.Success, 4000);
+                AppState.NotificationService.ShowNotification("Backup Verified", $"Well done! Your wallet is backed up!",  NotificationsTop.NotificationType.Success, 4000);
                 await AppState.SetWalletBackedUpAsync();
             }
         }

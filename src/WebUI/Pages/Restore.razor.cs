@@ -150,7 +150,7 @@ namespace SyviTra.WebUI.Pages
                 if (mnemo.Words.Length != 24)
                 {
                     await AppState.LoaderService.ShowLoader(false); ;
-                    AppState.NotificationService.SowNotification("Backup Warning!", $"Something went wrong, please check your words and try again!",
+                    AppState.NotificationService.ShowNotification("Backup Warning!", $"Something went wrong, please check your words and try again!",
                             Shared.NotificationsTop.NotificationType.Warning, 4000);
                     return;
                 }
@@ -162,7 +162,7 @@ namespace SyviTra.WebUI.Pages
             catch
             {
                 await AppState.LoaderService.ShowLoader(false); ;
-                AppState.NotificationService.SowNotification("Backup Warning!", $"Something went wrong, please check your words and try again!",
+                AppState.NotificationService.ShowNotification("Backup Warning!", $"Something went wrong, please check your words and try again!",
                         Shared.NotificationsTop.NotificationType.Warning, 4000);
                 return;
             }
@@ -188,7 +188,7 @@ namespace SyviTra.WebUI.Pages
                 // failure path hides it at once.
                 await Task.Delay(2000);
                 await AppState.LoaderService.ShowLoader(false); ;
-                AppState.NotificationService.SowNotification("Backup Restored!", $"Your wallet has been successfully recovered!",
+                AppState.NotificationService.ShowNotification("Backup Restored!", $"Your wallet has been successfully recovered!",
                                 Shared.NotificationsTop.NotificationType.Success, 4000);
                 // The wallet is marked as backed up and the data refreshed only after a successful
                 // restore, and only after the notice is shown, so the user sees success before
@@ -199,7 +199,7 @@ namespace SyviTra.WebUI.Pages
             else
             {
                 await AppState.LoaderService.ShowLoader(false);
-                AppState.NotificationService.SowNotification("Backup Warning!", "Something went wrong, please check your words!",
+                AppState.NotificationService.ShowNotification("Backup Warning!", "Something went wrong, please check your words!",
                                     Shared.NotificationsTop.NotificationType.Warning, 4000);
             }
         }

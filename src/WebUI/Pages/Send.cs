@@ -425,7 +425,7 @@ namespace SyviTra.WebUI.Pages
             }
             catch
             {
-                AppState.NotificationService.SowNotification("Incorrect Address!", "Please check your destination address.",
+                AppState.NotificationService.ShowNotification("Incorrect Address!", "Please check your destination address.",
                     NotificationType.Warning, 4000);
                 validAddress = false;
             }
@@ -435,7 +435,7 @@ namespace SyviTra.WebUI.Pages
             var validAmount = AmountToSend != decimal.Zero;
             if (AmountToSend == decimal.Zero)
             {
-                AppState.NotificationService.SowNotification("Amount Warning!", "Amount can't be 0.", NotificationType.Warning,
+                AppState.NotificationService.ShowNotification("Amount Warning!", "Amount can't be 0.", NotificationType.Warning,
                     4000);
             }
 
@@ -459,14 +459,14 @@ namespace SyviTra.WebUI.Pages
                 // dropped since the amount was set.
                 if (AmountToSend > balanceDemical)
                 {
-                    AppState.NotificationService.SowNotification("Amount Warning!",
+                    AppState.NotificationService.ShowNotification("Amount Warning!",
                         "Your current amount is higher than the size of your balance. Please check your amount to send.",
                         NotificationType.Danger, 4000);
                     return;
                 }
                 if (txs.GetTotalFee(FeePerByte) >= balanceDemical)
                 {
-                    AppState.NotificationService.SowNotification("Fees Warning!",
+                    AppState.NotificationService.ShowNotification("Fees Warning!",
                         "Your current fee is higher than the size of your balance. Please try to reduce the fee priority.",
                         NotificationType.Danger, 4000);
                     return;
@@ -474,7 +474,7 @@ namespace SyviTra.WebUI.Pages
 
                 if (txs.Send())
                 {
-                    AppState.NotificationService.SowNotification("Transaction Success!",
+                    AppState.NotificationService.ShowNotification("Transaction Success!",
                         "Your transaction was successfully sent.", NotificationType.Success, 4000);
                     Address = "";
                     // Goes through the setter, which stores zero.

@@ -200,7 +200,7 @@ namespace SyviTra.WebUI.Shared
                 if (utcnow < fromDb)
                 {
                     _disableLogin = true;
-                    NotificationService.SowNotification(
+                    NotificationService.ShowNotification(
                         "Login Failed!",
                         $"You have to wait for next login {(fromDb - utcnow).Minutes}min!",
                         NotificationsTop.NotificationType.Warning,
@@ -226,7 +226,7 @@ namespace SyviTra.WebUI.Shared
                     attempts = attempts - 1;
                     await SecureStorage.SetAsync("attempts", $"{attempts}");
                     _attempts = attempts;
-                    NotificationService.SowNotification(
+                    NotificationService.ShowNotification(
                         "Login Failed!",
                         "Something went wrong please try again!",
                         NotificationsTop.NotificationType.Warning,
