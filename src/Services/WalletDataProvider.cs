@@ -102,7 +102,7 @@ namespace SyviTra.Services
         /// Sets the Pin
         /// </summary>
         /// <param name="pin"></param>
-        public static async void SetPing(string pin)
+        public static async void SetPin(string pin)
         {
             await SecureStorage.SetAsync("Pin", pin);
         }
@@ -111,10 +111,9 @@ namespace SyviTra.Services
         /// Gets stored pin
         /// </summary>
         /// <returns>Stored PIN stored in decrypted format.</returns>
-        public static async Task<string> GetPing()
+        public static async Task<string> GetPin()
         {
-            var pin = await SecureStorage.GetAsync("Pin");
-            return pin;
+            return await SecureStorage.GetAsync("Pin");
         }
 
         /// <summary>

@@ -127,10 +127,10 @@ namespace SyviTra.Tests
         }
 
         [Fact]
-        public async Task Ping_IsStoredAndReadBack()
+        public async Task Pin_IsStoredAndReadBack()
         {
-            WalletDataProvider.SetPing("2580");
-            Assert.Equal("2580", await WalletDataProvider.GetPing());
+            WalletDataProvider.SetPin("2580");
+            Assert.Equal("2580", await WalletDataProvider.GetPin());
         }
     }
 }
