@@ -255,9 +255,9 @@ namespace SyviTra.Services
             var tokensNames = XpubDetails.Tokens.Select(_ => _.Name).ToList();
             var txList = new ObservableCollection<TransactionModel>();
 
-            if (xpubTransactions.TransactionsTransactions == null) return txList;
+            if (xpubTransactions.Transactions == null) return txList;
 
-            foreach (var transaction in xpubTransactions.TransactionsTransactions)
+            foreach (var transaction in xpubTransactions.Transactions)
             {
                 var confirmations = transaction.Confirmations;
                 if (transaction.Confirmations >=6) confirmations = 6;

@@ -45,7 +45,7 @@ namespace SyviTra.Tests
 
             Assert.True(sender.Send());
             await provider.UpdateAll();
-            var tx = provider.XpubTransactions.TransactionsTransactions[0];
+            var tx = provider.XpubTransactions.Transactions[0];
             Assert.Equal(fee, tx.Fees);
             Assert.Contains(tx.Vout, o => o.Addresses.Contains(AppFixture.Outsider) && o.Value == 400_000);
             Assert.Contains(tx.Vout, o => o.Addresses.Contains(change));
@@ -55,7 +55,7 @@ namespace SyviTra.Tests
             var allFee = Money.Coins(all.GetTotalFee(80)).Satoshi;
             Assert.True(all.Send());
             await provider.UpdateAll();
-            tx = provider.XpubTransactions.TransactionsTransactions[0];
+            tx = provider.XpubTransactions.Transactions[0];
             Assert.Equal(0, provider.Balance);
             Assert.Equal(balance - allFee, Assert.Single(tx.Vout).Value);
         }

@@ -6,7 +6,7 @@ namespace SyviTra.BlockBookApi.Models
     public class XpubTransactions
     {
         [JsonPropertyName("transactions")]
-        public List<XpubTransaction> TransactionsTransactions { get; set; }
+        public List<XpubTransaction> Transactions { get; set; }
     }
 
     public class XpubTransaction
