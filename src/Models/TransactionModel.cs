@@ -11,7 +11,7 @@ namespace SyviTra.Models
         public bool Incoming { get; set; }
         public string TxId { get; set; }
         public long Fee { get; set; }
-        public string[] SourceAdressList { get; set; }
-        public string[] DestinationAdressList { get; set; }
+        public string[] SourceAddressList { get; set; }
+        public string[] DestinationAddressList { get; set; }
     }
 }

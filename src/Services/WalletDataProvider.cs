@@ -298,8 +298,8 @@ namespace SyviTra.Services
                         Incoming = false,
                         TxId = transaction.Txid,
                         Fee = transaction.Fees,
-                        SourceAdressList = transaction.Vin.SelectMany(vin => vin.Addresses).ToArray(),
-                        DestinationAdressList = transaction.Vout.SelectMany(vin => vin.Addresses).ToArray()
+                        SourceAddressList = transaction.Vin.SelectMany(vin => vin.Addresses).ToArray(),
+                        DestinationAddressList = transaction.Vout.SelectMany(vout => vout.Addresses).ToArray()
                     };
                 }
                 else
@@ -319,8 +319,8 @@ namespace SyviTra.Services
                         Incoming = true,
                         TxId = transaction.Txid,
                         Fee = transaction.Fees,
-                        SourceAdressList = transaction.Vin.SelectMany(vin => vin.Addresses).ToArray(),
-                        DestinationAdressList = transaction.Vout.SelectMany(vin => vin.Addresses).ToArray()
+                        SourceAddressList = transaction.Vin.SelectMany(vin => vin.Addresses).ToArray(),
+                        DestinationAddressList = transaction.Vout.SelectMany(vout => vout.Addresses).ToArray()
                     };
                 }
                 txList.Add(txModel);
