@@ -178,14 +178,14 @@ namespace SyviTra.Services
             try
             {
                 //One day chart info
-                CoinGecko.Entities.Response.Coins.MarketChartById MarketDataFor24H =
+                CoinGecko.Entities.Response.Coins.MarketChartById marketDataFor24H =
                     await _coinsClient.CoinsClient.GetMarketChartsByCoinId("bitcoin", DefaultCurrency.ToLower(), "1");
 
-                ChartPrice24H = MarketDataFor24H.Prices.ToList();
+                ChartPrice24H = marketDataFor24H.Prices.ToList();
 
                 // Each price point is [timestamp, price], so the last value of the last point is
                 // the latest price; an empty list gives 0.
-                CurrentPrice = (double)(MarketDataFor24H.Prices.LastOrDefault() ?? Array.Empty<decimal?>()).LastOrDefault();
+                CurrentPrice = (double)(marketDataFor24H.Prices.LastOrDefault() ?? Array.Empty<decimal?>()).LastOrDefault();
 
                 //supported currencies
                 SupportedCurrencies = await _coinsClient.SimpleClient.GetSupportedVsCurrencies();
