@@ -27,10 +27,10 @@ namespace SyviTra.Services
         {
             // Salt and IV is randomly generated each time, but is preprended to encrypted cipher text
             // so that the same Salt and IV values can be used when decrypting.  
-            var saltStringBytes = Generate256BitsOfRandomEntropy();
+            var saltStringBytes = Generate128BitsOfRandomEntropy();
             // The IV has to be as long as BlockSize in bytes; with Keysize 128 that is 16, and the
             // generator returns exactly 16.
-            var ivStringBytes = Generate256BitsOfRandomEntropy();
+            var ivStringBytes = Generate128BitsOfRandomEntropy();
             var plainTextBytes = Encoding.UTF8.GetBytes(plainText);
             // The salt is fed into key derivation, so the same salt must be recovered from the
             // output before the key can be derived again.
@@ -124,10 +124,9 @@ namespace SyviTra.Services
         /// Generates entropy bits using cryptographically secure RNG.
         /// </summary>
         /// <returns>Returns 16 bytes.</returns>
-        private static byte[] Generate256BitsOfRandomEntropy()
+        private static byte[] Generate128BitsOfRandomEntropy()
         {
-            // Despite the method name, 16 bytes is 128 bits, which is the length both salt and IV
-            // slicing assume.
+            // 128 bits is the length both salt and IV slicing assume.
             var randomBytes = new byte[16]; // 16 Bytes will give us 128 bits.
             using (var rngCsp = new RNGCryptoServiceProvider())
             {
