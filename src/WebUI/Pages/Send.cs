@@ -394,10 +394,10 @@ namespace SyviTra.WebUI.Pages
             get { return _amountToSend; }
             set
             {
-                var balanceDemical = new Money(_walletDataProvider.Balance).ToDecimal(MoneyUnit.BTC);
-                if (value >= balanceDemical)
+                var balanceDecimal = new Money(_walletDataProvider.Balance).ToDecimal(MoneyUnit.BTC);
+                if (value >= balanceDecimal)
                 {
-                    _amountToSend = balanceDemical;
+                    _amountToSend = balanceDecimal;
                 }
                 else if (value < decimal.Zero)
                 {
@@ -454,17 +454,17 @@ namespace SyviTra.WebUI.Pages
             {
                 // Trim cannot meet a null Address here, because validation has already parsed it.
                 var txs = new TxSender(FeePerByte, AmountToSend, Address.Trim(), _walletDataProvider);
-                var balanceDemical = new Money(_walletDataProvider.Balance).ToDecimal(MoneyUnit.BTC);
+                var balanceDecimal = new Money(_walletDataProvider.Balance).ToDecimal(MoneyUnit.BTC);
                 // The setter already caps the amount, so this only trips when the balance has
                 // dropped since the amount was set.
-                if (AmountToSend > balanceDemical)
+                if (AmountToSend > balanceDecimal)
                 {
                     AppState.NotificationService.ShowNotification("Amount Warning!",
                         "Your current amount is higher than the size of your balance. Please check your amount to send.",
                         NotificationType.Danger, 4000);
                     return;
                 }
-                if (txs.GetTotalFee(FeePerByte) >= balanceDemical)
+                if (txs.GetTotalFee(FeePerByte) >= balanceDecimal)
                 {
                     AppState.NotificationService.ShowNotification("Fees Warning!",
                         "Your current fee is higher than the size of your balance. Please try to reduce the fee priority.",
@@ -526,7 +526,7 @@ namespace SyviTra.WebUI.Pages
         {
             try
             {
-                await JsRuntime.InvokeVoidAsync("setFocuse", "amount");
+                await JsRuntime.InvokeVoidAsync("setFocus", "amount");
                 var scanner = new MobileBarcodeScanner();
                 var result = await scanner.Scan();
                 
@@ -534,8 +534,7 @@ namespace SyviTra.WebUI.Pages
                 {
                     // Only the scheme prefix is removed. The rest of the scanned text is stored as
                     // the address and is checked only when sending.
-                    var resultData = result.Text.Replace("bitcoin:", "");
-                    Address = resultData;
+                    Address = result.Text.Replace("bitcoin:", "");
                 }
                 
 
@@ -565,8 +564,8 @@ namespace SyviTra.WebUI.Pages
         /// </summary>
         private void SelectAllBalance()
         {
-            var demical = new Money(_walletDataProvider.Balance).ToDecimal(MoneyUnit.BTC);
-            AmountToSend = demical;
+            var balance = new Money(_walletDataProvider.Balance).ToDecimal(MoneyUnit.BTC);
+            AmountToSend = balance;
             typedValue = _amountToSend.ToString(CultureInfo.InvariantCulture);
         }
 

@@ -44,7 +44,7 @@ window.initAllTransactionCharts = function (values) {
 };
 
 // Send: focuses the element with that id.
-window.setFocuse = function (id) {
+window.setFocus = function (id) {
     var element = document.getElementById(id);
     if (element) element.focus();
 };
