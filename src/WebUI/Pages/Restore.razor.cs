@@ -137,7 +137,7 @@ namespace SyviTra.WebUI.Pages
             // English wordlist matching is case sensitive.
             var seed = string.Join(" ", _recoveryWords).ToLower();
 
-            await AppState.LoaderService.ShowLoader(true); ;
+            await AppState.LoaderService.ShowLoader(true);
 
             try
             {
@@ -149,7 +149,7 @@ namespace SyviTra.WebUI.Pages
                 // restricts the page to exactly 24.
                 if (mnemo.Words.Length != 24)
                 {
-                    await AppState.LoaderService.ShowLoader(false); ;
+                    await AppState.LoaderService.ShowLoader(false);
                     AppState.NotificationService.ShowNotification("Backup Warning!", $"Something went wrong, please check your words and try again!",
                             Shared.NotificationsTop.NotificationType.Warning, 4000);
                     return;
@@ -161,7 +161,7 @@ namespace SyviTra.WebUI.Pages
             }
             catch
             {
-                await AppState.LoaderService.ShowLoader(false); ;
+                await AppState.LoaderService.ShowLoader(false);
                 AppState.NotificationService.ShowNotification("Backup Warning!", $"Something went wrong, please check your words and try again!",
                         Shared.NotificationsTop.NotificationType.Warning, 4000);
                 return;
@@ -187,7 +187,7 @@ namespace SyviTra.WebUI.Pages
                 // The success path keeps the loader up for two seconds before hiding it; the
                 // failure path hides it at once.
                 await Task.Delay(2000);
-                await AppState.LoaderService.ShowLoader(false); ;
+                await AppState.LoaderService.ShowLoader(false);
                 AppState.NotificationService.ShowNotification("Backup Restored!", $"Your wallet has been successfully recovered!",
                                 Shared.NotificationsTop.NotificationType.Success, 4000);
                 // The wallet is marked as backed up and the data refreshed only after a successful
