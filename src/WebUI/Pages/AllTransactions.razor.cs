@@ -186,11 +186,11 @@ namespace SyviTra.WebUI.Pages
             _sum = _totalOut + _totalIn;
 
             // The chart script receives the values in this order: in, out, sum.
-            decimal[] txModel = {_totalIn, _totalOut, _sum};
+            decimal[] chartValues = {_totalIn, _totalOut, _sum};
             try
             {
                 // A failure in the chart script is only logged, and the totals still render.
-                await JsRuntime.InvokeVoidAsync("initAllTransactionCharts", txModel);
+                await JsRuntime.InvokeVoidAsync("initAllTransactionCharts", chartValues);
             }
             catch (Exception exception)
             {
