@@ -57,7 +57,7 @@ namespace SyviTra.Services
                 {
                     _transaction = _transactionBuilder
                         .AddKeys(secrets)
-                        .AddCoins((IEnumerable<ICoin>)coins)
+                        .AddCoins(coins)
                         .Send(_destinationAddress, amountToSend)
                         .SubtractFees()
                         .SetChange(_changeAddress, NBitcoin.ChangeType.All)
@@ -68,7 +68,7 @@ namespace SyviTra.Services
                 {
                     _transaction = _transactionBuilder
                         .AddKeys(secrets)
-                        .AddCoins((IEnumerable<ICoin>)coins)
+                        .AddCoins(coins)
                         .Send(_destinationAddress, amountToSend)
                         .SetChange(_changeAddress, NBitcoin.ChangeType.All)
                         .SendEstimatedFeesSplit(feeRate)
@@ -116,7 +116,7 @@ namespace SyviTra.Services
                 _transactionBuilder = Network.Main.CreateTransactionBuilder();
                 _transaction = _transactionBuilder
                 .AddKeys(secrets)
-                .AddCoins((IEnumerable<ICoin>)coins)
+                .AddCoins(coins)
                 .Send(_destinationAddress, amountToSend)
                 .SubtractFees()
                 .SetChange(_changeAddress, NBitcoin.ChangeType.All)
@@ -135,7 +135,7 @@ namespace SyviTra.Services
             _transactionBuilder = Network.Main.CreateTransactionBuilder();
             _transaction = _transactionBuilder
             .AddKeys(secrets)
-            .AddCoins((IEnumerable<ICoin>)coins)
+            .AddCoins(coins)
             .Send(_destinationAddress, amountToSend)
             .SubtractFees()
             .SetChange(_changeAddress, NBitcoin.ChangeType.All)
@@ -180,7 +180,7 @@ namespace SyviTra.Services
 
             var transaction = builder
                 .AddKeys(secrets)
-                .AddCoins((IEnumerable<ICoin>)coins)
+                .AddCoins(coins)
                 .Send(_destinationAddress, amount)
                 .SubtractFees()
                 .SetChange(_changeAddress, NBitcoin.ChangeType.All)
@@ -189,7 +189,7 @@ namespace SyviTra.Services
             // EstimateFees charges by the signed size of this draft, so the result scales linearly
             // with feeRate.
             var fee = builder.EstimateFees(transaction, new FeeRate(feeRate));
-            return (fee.ToDecimal(MoneyUnit.BTC));
+            return fee.ToDecimal(MoneyUnit.BTC);
         }
     }
 }
