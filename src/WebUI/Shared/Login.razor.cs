@@ -162,7 +162,7 @@ namespace SyviTra.WebUI.Shared
                 return;
             }
 
-            string passDb = (await AppState.GetPasswordAsync());
+            string passDb = await AppState.GetPasswordAsync();
             if (password == passDb)
             {
                 #region Login in the app
